@@ -85,7 +85,7 @@ namespace AITagChecker
             TextBoxMoveToDir.Text = Settings.Instance.LastDirectoryMoveTo = config.LastDirectoryMoveTo;
             Settings.Instance.IsWindowMaximized = config.IsWindowMaximized;
             Settings.Instance.IsUseDefaultTag = config.IsUseDefaultTag;
-            Settings.Instance.IsSaveParameters = config.IsSaveParameters;
+            CheckBoxUseSavePrompt.IsChecked = Settings.Instance.IsSaveParameters = config.IsSaveParameters;
 
             // [ ]サブフォルダー選択
             CheckBoxSubFolder.IsChecked = Settings.Instance.IsCheckSubFolder = config.IsCheckSubFolder;
