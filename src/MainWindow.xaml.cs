@@ -8,6 +8,7 @@ using System.Reflection;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Media;
 using System.Xml.Serialization;
 
 namespace AITagChecker
@@ -442,10 +443,20 @@ namespace AITagChecker
         //
         private void CheckBoxDarkmode_Checked(object sender, RoutedEventArgs e)
         {
+            // 暗い背景・明るい文字
+            Background = ListBoxCheckList.Background = TextBoxLog.Background = new SolidColorBrush(Color.FromRgb(0x20, 0x20, 0x20));
+            foreach (Control c in new Control[] { this, ListBoxCheckList, TextBoxLog, CheckBoxSubFolder, CheckBoxDarkmode, CheckBoxUseDefParameters, CheckBoxUseSavePrompt })
+                c.Foreground = Brushes.WhiteSmoke;
         }
 
         private void CheckBoxDarkmode_Unchecked(object sender, RoutedEventArgs e)
         {
+            // 標準の色に戻す
+            foreach (Control c in new Control[] { this, ListBoxCheckList, TextBoxLog, CheckBoxSubFolder, CheckBoxDarkmode, CheckBoxUseDefParameters, CheckBoxUseSavePrompt })
+            {
+                c.ClearValue(BackgroundProperty);
+                c.ClearValue(ForegroundProperty);
+            }
         }
 
     }
