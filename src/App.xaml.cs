@@ -90,17 +90,17 @@ namespace AITagChecker
 
         public static string GetConfigFilePath()
         {
-            return Regex.Replace(Assembly.GetEntryAssembly().Location, ".exe", ".xml", RegexOptions.IgnoreCase);
+            return Path.ChangeExtension(Assembly.GetEntryAssembly().Location, ".xml");
         }
 
         public static string GetOldConfigFilePath()
         {
-            return Regex.Replace(Assembly.GetEntryAssembly().Location, ".exe", ".old", RegexOptions.IgnoreCase);
+            return Path.ChangeExtension(Assembly.GetEntryAssembly().Location, ".old");
         }
 
         public static string GetBakConfigFilePath(int i)
         {
-            return Regex.Replace(Assembly.GetEntryAssembly().Location, ".exe", ".old" + i, RegexOptions.IgnoreCase);
+            return Path.ChangeExtension(Assembly.GetEntryAssembly().Location, ".old" + i);
         }
 
         public static Settings ReadConfig()

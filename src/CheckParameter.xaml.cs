@@ -419,6 +419,10 @@ namespace AITagChecker
             //ループフラグFalse
             IsInterrupt = false;
 
+            // 前回(中断)の一覧をクリア
+            filesLists.Clear();
+            moveLists.Clear();
+
             //ステータスを更新
             LabelStatus.Content = "Get List...";
 
@@ -467,6 +471,7 @@ namespace AITagChecker
                 ButtonStert.IsEnabled = true;
                 ButtonInterrupt.IsEnabled = false;
                 ButtonClose.IsEnabled = true;
+                return;
             }
 
             await Task.Delay(1);
@@ -524,6 +529,7 @@ namespace AITagChecker
                 ButtonStert.IsEnabled = true;
                 ButtonInterrupt.IsEnabled = false;
                 ButtonClose.IsEnabled = true;
+                return;
             }
 
             await Task.Delay(1);

@@ -164,7 +164,7 @@ namespace AITagChecker
             string bkrinkoLogFile = GetFileName_CheckFolderList();
             string temp = string.Empty;
 
-            if (lb.Items.Count <= 0) return true;
+            if (lb.Items.Count <= 0 && !File.Exists(bkrinkoLogFile)) return true;
 
             // CheckList のリストをファイル保存する
             foreach (string line in lb.Items)
