@@ -11,7 +11,7 @@ using System.ComponentModel;
 using System.Linq;
 
 /// <summary>
-/// AITagChecker.xaml の相互作用ロジック
+/// CheckParameter.xaml の相互作用ロジック
 /// </summary>
 namespace AITagChecker
 {
