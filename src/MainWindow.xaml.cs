@@ -151,8 +151,8 @@ namespace AITagChecker
             string myEXEfile = Assembly.GetEntryAssembly().Location;
 
             //  CheckFolderList.txt ファイルの保存先
-            string bkrinkoLogFile = Path.Combine(Path.GetDirectoryName(myEXEfile), "CheckFolderList.txt");
-            return bkrinkoLogFile;
+            string checkFolderListFile = Path.Combine(Path.GetDirectoryName(myEXEfile), "CheckFolderList.txt");
+            return checkFolderListFile;
         }
 
         //
@@ -161,10 +161,10 @@ namespace AITagChecker
         //
         bool ListBoxTextSave(ListBox lb)
         {
-            string bkrinkoLogFile = GetFileName_CheckFolderList();
+            string checkFolderListFile = GetFileName_CheckFolderList();
             string temp = string.Empty;
 
-            if (lb.Items.Count <= 0 && !File.Exists(bkrinkoLogFile)) return true;
+            if (lb.Items.Count <= 0 && !File.Exists(checkFolderListFile)) return true;
 
             // CheckList のリストをファイル保存する
             foreach (string line in lb.Items)
@@ -172,13 +172,13 @@ namespace AITagChecker
 
             try
             {
-                string dir = Path.GetDirectoryName(bkrinkoLogFile);
+                string dir = Path.GetDirectoryName(checkFolderListFile);
                 if (!Directory.Exists(dir))
                 {
                     if (MessageBox.Show("Make Folder？\n" + dir, "Question",
                             MessageBoxButton.YesNo, MessageBoxImage.Exclamation) != MessageBoxResult.Yes)
                     {
-                        WriteLog("Skip Save File: " + bkrinkoLogFile);
+                        WriteLog("Skip Save File: " + checkFolderListFile);
                         return false;
                     }
 
@@ -186,13 +186,13 @@ namespace AITagChecker
                     info.Create();
                 }
 
-                if (File.Exists(bkrinkoLogFile))
-                    File.Delete(bkrinkoLogFile);
-                File.WriteAllText(bkrinkoLogFile, temp);
+                if (File.Exists(checkFolderListFile))
+                    File.Delete(checkFolderListFile);
+                File.WriteAllText(checkFolderListFile, temp);
             }
             catch (UnauthorizedAccessException)
             {
-                WriteLog("File Save Error: " + bkrinkoLogFile);
+                WriteLog("File Save Error: " + checkFolderListFile);
                 return false;
             }
 
@@ -205,23 +205,23 @@ namespace AITagChecker
         //
         void ListBoxTextLoad()
         {
-            string bkrinkoLogFile = GetFileName_CheckFolderList();
+            string checkFolderListFile = GetFileName_CheckFolderList();
             ListBoxCheckList.Items.Clear();
             WriteLog("ChekFolderList.txt...Load");
 
             try
             {
-                if (!File.Exists(bkrinkoLogFile))
+                if (!File.Exists(checkFolderListFile))
                 {
-                    WriteLog("File not found: " + bkrinkoLogFile);
+                    WriteLog("File not found: " + checkFolderListFile);
                     return;
                 }
 
-                string txt = File.ReadAllText(bkrinkoLogFile);
+                string txt = File.ReadAllText(checkFolderListFile);
                 string[] lines = txt.Split(new string[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
                 if (lines.Length == 0)
                 {
-                    WriteLog("Data not found: " + bkrinkoLogFile);
+                    WriteLog("Data not found: " + checkFolderListFile);
                     return;
                 }
 
@@ -233,7 +233,7 @@ namespace AITagChecker
             }
             catch (UnauthorizedAccessException)
             {
-                WriteLog("Load error: " + bkrinkoLogFile);
+                WriteLog("Load error: " + checkFolderListFile);
             }
 
             if (ListBoxCheckList.Items.Count > 0)
