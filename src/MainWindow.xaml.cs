@@ -58,7 +58,6 @@ namespace AITagChecker
                 config = Settings.ReadConfig();
                 if (config == null)
                 {
-                    string cfile = Settings.GetConfigFilePath();
                     WriteLog("Restore settings: error");
                     WriteLog("Delete [AITagChecker.old] files <m(__)m>");
                     return false;
