@@ -183,7 +183,7 @@ namespace AITagChecker
             return index;
         }
 
-        private byte[,] UnicodeEofChar = { { (byte)0x0f, (byte)0xe3, (byte)0x8c, (byte)0x08 }, { (byte)0xff, (byte)0xdb, (byte)0x00, (byte)0x43 }, { (byte)0xff, (byte)0xc0, (byte)0x00, (byte)0x11 } };
+        private byte[,] UnicodeEofChar = { { 0x0f, 0xe3, 0x8c, 0x08 }, { 0xff, 0xdb, 0x00, 0x43 }, { 0xff, 0xc0, 0x00, 0x11 } };
         private int GetIndexOf_UnicodeEnd(byte[] buf, int startPos)
         {
             int index = -1;
@@ -211,7 +211,7 @@ namespace AITagChecker
 
             if (index < 0)
             {
-                byte[] ch = { (byte)0x0, (byte)0x0 };
+                byte[] ch = { 0x0, 0x0 };
                 int loopmax = buf.Length - ch.Length - 1;
                 loopmax = loopmax > DEF_BUFF_MAX_SIZE ? DEF_BUFF_MAX_SIZE : loopmax;
                 for (int index1 = startPos; index1 < loopmax; index1++)
