@@ -400,8 +400,7 @@ namespace AITagChecker
                 fileop.hNameMappings = IntPtr.Zero;
                 fileop.lplpszProgressTitle = "MoveTo:";
 
-                int intRet = NativeMethods.SHFileOperation(ref fileop);
-                return intRet;
+                return NativeMethods.SHFileOperation(ref fileop);
             }
             catch
             {
